@@ -1,0 +1,7 @@
+namespace RalriDor.Core.Pipeline;
+
+public enum SyncTrigger
+{
+    Manual,
+    Scheduled,
+}
