@@ -27,6 +27,12 @@ public sealed class PipelineRegistry
 
     public string ConfigPath { get; }
 
+    /// <summary>
+    /// The top-level max_concurrent_pipelines of config.json as of the last successful load
+    /// (0 = no cap); the registry's own saves write it back.
+    /// </summary>
+    public int MaxConcurrentPipelines { get; private set; }
+
     public PipelineRegistry(string? configPath = null)
     {
         ConfigPath = configPath ?? ConfigStore.DefaultConfigPath();
@@ -35,6 +41,9 @@ public sealed class PipelineRegistry
     // ----- public surface (in-process lock + cross-process mutex) ---------
 
     public List<PipelineEntry> LoadAll() => WithLock(LoadAllInternal);
+
+    /// <summary>The pipeline with that id, or null.</summary>
+    public PipelineEntry? Find(int id) => LoadAll().FirstOrDefault(e => e.Id == id);
 
     public void UpdatePipelineConfig(int id, Func<AppConfig, AppConfig> mutate)
     {
@@ -169,6 +178,7 @@ public sealed class PipelineRegistry
                 throw BackUpAndThrowCorrupt(raw, ex);
             }
             file.Pipelines ??= new List<PipelineEntry>();
+            MaxConcurrentPipelines = file.MaxConcurrentPipelines;
             if (file.Pipelines.Count == 0)
             {
                 file.Pipelines.Add(NewDefaultPipeline());
@@ -275,7 +285,7 @@ public sealed class PipelineRegistry
             Directory.CreateDirectory(dir);
         }
 
-        var file = new PipelinesFile { Pipelines = deepCopy };
+        var file = new PipelinesFile { MaxConcurrentPipelines = MaxConcurrentPipelines, Pipelines = deepCopy };
         var json = JsonSerializer.Serialize(file, JsonOptions);
         var tmp = ConfigPath + ".tmp";
         File.WriteAllText(tmp, json);

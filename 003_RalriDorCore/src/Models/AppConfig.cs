@@ -2,6 +2,38 @@ using System.Text.Json.Serialization;
 
 namespace RalriDor.Core.Models;
 
+/// <summary>One pipeline's whole configuration, as stored under its entry in config.json.</summary>
+public sealed class AppConfig
+{
+    [JsonPropertyName("source")] public SourceConfig Source { get; set; } = new();
+    [JsonPropertyName("target")] public TargetConfig Target { get; set; } = new();
+    [JsonPropertyName("settings")] public Settings Settings { get; set; } = new();
+    [JsonPropertyName("table_mappings")] public List<TableMapping> TableMappings { get; set; } = new();
+}
+
+public sealed class Settings
+{
+    /// <summary>daily, hourly, every_n_hours or weekly (SyncScheduler.ComputeNextRun).</summary>
+    [JsonPropertyName("sync_frequency")] public string SyncFrequency { get; set; } = "daily";
+    [JsonPropertyName("sync_start_time_utc")] public string SyncStartTimeUtc { get; set; } = "03:00:00";
+    [JsonPropertyName("sync_interval_hours")] public int SyncIntervalHours { get; set; }
+    [JsonPropertyName("sync_day_of_week")] public string SyncDayOfWeek { get; set; } = "";
+    [JsonPropertyName("scheduled_sync_enabled")] public bool ScheduledSyncEnabled { get; set; } = true;
+    /// <summary>Push the redacted config to the target's __config table.</summary>
+    [JsonPropertyName("sync_config")] public bool SyncConfig { get; set; }
+    /// <summary>Push each run's log lines to the target's __logs table.</summary>
+    [JsonPropertyName("sync_logs")] public bool SyncLogs { get; set; }
+    [JsonPropertyName("batch_size")] public int BatchSize { get; set; } = 10000;
+}
+
+public sealed class ColumnMapping
+{
+    [JsonPropertyName("source_column_name")] public string SourceColumnName { get; set; } = "";
+    [JsonPropertyName("source_column_type")] public string SourceColumnType { get; set; } = "";
+    [JsonPropertyName("target_column_name")] public string TargetColumnName { get; set; } = "";
+    [JsonPropertyName("target_column_type")] public string TargetColumnType { get; set; } = "";
+}
+
 public sealed class SourceConfig
 {
     /// <summary>

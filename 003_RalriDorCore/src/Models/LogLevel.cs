@@ -12,4 +12,5 @@ public enum LogSource
     Source,
     Target,
     Pipeline,
+    Agent,
 }

@@ -356,7 +356,7 @@ public sealed class SyncScheduler
                                 .OrderByDescending(kv => kv.Value.ManualTrigger.HasValue)
                                 .Take(slots)
                                 .Select(kv => (PipelineId: kv.Key,
-                                               Trigger: kv.Value.ManualTrigger.HasValue ? SyncTrigger.Manual : SyncTrigger.Auto))
+                                               Trigger: kv.Value.ManualTrigger.HasValue ? SyncTrigger.Manual : SyncTrigger.Scheduled))
                                 .ToList();
                 // Marking IsRunning inside the same lock stops the next pass from launching this
                 // pipeline again before its worker has started.
@@ -386,7 +386,7 @@ public sealed class SyncScheduler
                         PipelineRunResult result;
                         try
                         {
-                            result = await state.Runner.RunOnceAsync(trigger, cts.Token);
+                            result = await state.Runner.RunAsync(cts.Token, trigger);
                         }
                         finally
                         {

@@ -120,7 +120,7 @@ public sealed class TargetBigQuery : ITarget, IAsyncDisposable
 
     public async Task CreateTableAsync(
         string schemaName, string tableName,
-        IReadOnlyList<(string Name, string BigQueryDbType)> columns,
+        IReadOnlyList<(string Name, string Type)> columns,
         IReadOnlyList<string> primaryKeyColumns,
         CancellationToken ct)
     {
@@ -208,22 +208,16 @@ public sealed class TargetBigQuery : ITarget, IAsyncDisposable
         // Returning early on an empty batch also means no writer is created. A commit with nothing
         // appended is therefore a no-op.
         if (rows.Count == 0) return;
-        var jsonRows = rows.Select(r =>
-        {
-            var dict = new Dictionary<string, object?>(columnNames.Count);
-            // Each row must have at least as many values as there are column names, matched by
-            // position. A shorter row throws IndexOutOfRangeException.
-            for (int i = 0; i < columnNames.Count; i++) dict[columnNames[i]] = r[i];
-            return dict;
-        }).ToList();
         // The writer is created lazily by the first non-empty batch and reused until commit. It is
         // bound to the table it was first opened for, so later calls with another table name still
         // write to the first table.
         if (_defaultLoad == null)
-            _defaultLoad = await BigQueryDefaultLoad.CreateAsync(
-                BigQueryDefaultLoad.NewClient(_config.DbName, _config.Key), schemaName, tableName);
+        {
+            _defaultLoad = new BigQueryDefaultLoad(WriteClient(), _config.DbName, schemaName, tableName, columnNames, columnTypes);
+            await _defaultLoad.InitAsync(ct);
+        }
         var load = _defaultLoad;
-        await load.AppendWithRetryAsync(jsonRows, ct);
+        await load.AppendAsync(rows, ct);
     }
 
     private async Task RunLoadJobAsync(MemoryStream stream, string schemaName, string tableName,
@@ -301,8 +295,8 @@ public sealed class TargetBigQuery : ITarget, IAsyncDisposable
         var columns = new[] { "run_start", "timestamp", "source", "level", "action", "details", "trigger_type" };
         var types = new[]
         {
-            GenericType.Timestamp, GenericType.Timestamp, GenericType.String, GenericType.String,
-            GenericType.String, GenericType.String, GenericType.String,
+            GenericType.DateTimeOffset, GenericType.DateTimeOffset, GenericType.Varchar, GenericType.Varchar,
+            GenericType.Varchar, GenericType.Varchar, GenericType.Varchar,
         };
         var rows = entries.Select(e => new object?[]
         {
