@@ -148,6 +148,24 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
         IReadOnlyList<GenericType> columnTypes, IReadOnlyList<object?[]> rows, CancellationToken ct)
     {
         if (rows.Count == 0) return;
+        try
+        {
+            await CopyRowsAsync(schemaName, tableName, columnNames, columnTypes, rows, ct);
+        }
+        catch when (_tx != null)
+        {
+            // A failed COPY aborts the bulk-load transaction; roll it back so the connection stays
+            // usable for the next table and the metadata writes.
+            await _tx.RollbackAsync(CancellationToken.None);
+            await _tx.DisposeAsync();
+            _tx = null;
+            throw;
+        }
+    }
+
+    private async Task CopyRowsAsync(string schemaName, string tableName, IReadOnlyList<string> columnNames,
+        IReadOnlyList<GenericType> columnTypes, IReadOnlyList<object?[]> rows, CancellationToken ct)
+    {
         var conn = await ConnectionAsync(ct);
         var copy = $"COPY {Qualify(schemaName, tableName)} ({string.Join(", ", columnNames.Select(Quote))}) FROM STDIN (FORMAT BINARY)";
         await using var writer = await conn.BeginBinaryImportAsync(copy, ct);
