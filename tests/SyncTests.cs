@@ -10,59 +10,8 @@ namespace RalriDor.Tests;
 /// Whole runs as the CLI joins them (IpcDispatcher with no service): an ODBC source on a PostgreSQL
 /// database that the test creates, into a Postgres or BigQuery (stand-in) warehouse.
 /// </summary>
-public sealed class SyncTests : IDisposable
+public sealed class SyncTests : SourceAndWarehouse
 {
-    private readonly TempEnv _env = new();
-    private readonly string _source = Pg.CreateDatabase("src");
-    private readonly string _warehouse = Pg.CreateDatabase("wh");
-
-    public SyncTests()
-    {
-        Pg.Exec(_source, """
-            CREATE SCHEMA app;
-            CREATE TABLE app.orders (id integer PRIMARY KEY, amount numeric(10,2), placed timestamp, paid boolean, note text, blob bytea,
-                                     big bigint, ratio float8, day date, at_time time, stamp timestamptz, uid uuid, doc json);
-            INSERT INTO app.orders VALUES
-              (1, 10.50, '2024-01-02 03:04:05', true, 'first', '\x0102', 9000000000, 0.5, '2024-01-02', '03:04:05', '2024-01-02 03:04:05+00',
-               'a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11', '{"a":1}'),
-              (2, 20, '2024-02-03 04:05:06', false, null, null, null, null, null, null, null, null, null),
-              (3, 3.25, null, null, 'third', '\xff', 1, 2, '2024-03-04', null, null, null, null);
-            CREATE TABLE app.lines (order_id integer, line_no integer, qty integer, PRIMARY KEY (order_id, line_no));
-            INSERT INTO app.lines VALUES (1,1,5),(1,2,6),(2,1,7);
-            CREATE VIEW app.v_good AS SELECT id, note FROM app.orders;
-            CREATE VIEW app.v_dup AS SELECT 1 AS id UNION ALL SELECT 1;
-            CREATE VIEW app.v_noid AS SELECT note FROM app.orders;
-            """);
-    }
-
-    public void Dispose()
-    {
-        _env.Dispose();
-        Pg.DropDatabase(_source);
-        Pg.DropDatabase(_warehouse);
-    }
-
-    private string OdbcConnectionString(string db) =>
-        $"Driver={{PostgreSQL Unicode}};Server={Pg.Server.Host};Port={Pg.Server.Port};Database={db};Uid={Pg.Server.Username};Pwd={Pg.Server.Password};";
-
-    private void Configure(Action<AppConfig> edit)
-    {
-        var store = new ConfigStore(_env.ConfigPath);
-        var cfg = store.LoadDecrypted();
-        cfg.Source.DbType = "ODBC";
-        cfg.Source.ConnectionString = OdbcConnectionString(_source);
-        cfg.Source.DbName = _source;
-        cfg.Source.SchemaName = "app";
-        cfg.Target.Hostname = Pg.Server.Host!;
-        cfg.Target.Port = Pg.Server.Port;
-        cfg.Target.Username = Pg.Server.Username!;
-        cfg.Target.Password = Pg.Server.Password!;
-        cfg.Target.DbName = _warehouse;
-        cfg.Target.SchemaName = "wh";
-        edit(cfg);
-        store.Save(cfg);
-    }
-
     private static Task<IpcResponse> Send(string command) =>
         new IpcDispatcher(new PipelineRegistry(null), null).HandleAsync(new IpcRequest { Command = command }, CancellationToken.None);
 

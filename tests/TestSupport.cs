@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using Npgsql;
+using RalriDor.Core.Configuration;
+using RalriDor.Core.Models;
 using Xunit;
 
 // Tests share process-wide environment variables (RALRIDOR_*) and the fixed pipe name.
@@ -82,4 +84,64 @@ public static class Pg
         conn.Open();
         return conn;
     }
+}
+
+/// <summary>
+/// A config.json in a TempEnv whose pipelines read an ODBC source (a PostgreSQL database made for
+/// the test, schema "app") into a Postgres warehouse database made for the test.
+/// </summary>
+public abstract class SourceAndWarehouse : IDisposable
+{
+
+    protected readonly TempEnv _env = new();
+    protected readonly string _source = Pg.CreateDatabase("src");
+    protected readonly string _warehouse = Pg.CreateDatabase("wh");
+
+    protected SourceAndWarehouse()
+    {
+        Pg.Exec(_source, """
+            CREATE SCHEMA app;
+            CREATE TABLE app.orders (id integer PRIMARY KEY, amount numeric(10,2), placed timestamp, paid boolean, note text, blob bytea,
+                                     big bigint, ratio float8, day date, at_time time, stamp timestamptz, uid uuid, doc json);
+            INSERT INTO app.orders VALUES
+              (1, 10.50, '2024-01-02 03:04:05', true, 'first', '\x0102', 9000000000, 0.5, '2024-01-02', '03:04:05', '2024-01-02 03:04:05+00',
+               'a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11', '{"a":1}'),
+              (2, 20, '2024-02-03 04:05:06', false, null, null, null, null, null, null, null, null, null),
+              (3, 3.25, null, null, 'third', '\xff', 1, 2, '2024-03-04', null, null, null, null);
+            CREATE TABLE app.lines (order_id integer, line_no integer, qty integer, PRIMARY KEY (order_id, line_no));
+            INSERT INTO app.lines VALUES (1,1,5),(1,2,6),(2,1,7);
+            CREATE VIEW app.v_good AS SELECT id, note FROM app.orders;
+            CREATE VIEW app.v_dup AS SELECT 1 AS id UNION ALL SELECT 1;
+            CREATE VIEW app.v_noid AS SELECT note FROM app.orders;
+            """);
+    }
+
+    public void Dispose()
+    {
+        _env.Dispose();
+        Pg.DropDatabase(_source);
+        Pg.DropDatabase(_warehouse);
+    }
+
+    protected string OdbcConnectionString(string db) =>
+        $"Driver={{PostgreSQL Unicode}};Server={Pg.Server.Host};Port={Pg.Server.Port};Database={db};Uid={Pg.Server.Username};Pwd={Pg.Server.Password};";
+
+    protected void Configure(Action<AppConfig> edit, int pipelineId = 1)
+    {
+        var store = new ConfigStore(_env.ConfigPath, pipelineId);
+        var cfg = store.LoadDecrypted();
+        cfg.Source.DbType = "ODBC";
+        cfg.Source.ConnectionString = OdbcConnectionString(_source);
+        cfg.Source.DbName = _source;
+        cfg.Source.SchemaName = "app";
+        cfg.Target.Hostname = Pg.Server.Host!;
+        cfg.Target.Port = Pg.Server.Port;
+        cfg.Target.Username = Pg.Server.Username!;
+        cfg.Target.Password = Pg.Server.Password!;
+        cfg.Target.DbName = _warehouse;
+        cfg.Target.SchemaName = "wh";
+        edit(cfg);
+        store.Save(cfg);
+    }
+
 }

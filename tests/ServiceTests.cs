@@ -1,0 +1,140 @@
+using System.Diagnostics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using RalriDor.Core.Configuration;
+using RalriDor.Core.Ipc;
+using Xunit;
+
+namespace RalriDor.Tests;
+
+/// <summary>The service started as a process, with the ralridor command talking to it over the pipe.</summary>
+public sealed class ServiceTests : SourceAndWarehouse
+{
+    private Process StartService()
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RalriDor.Service.dll"));
+        var service = Process.Start(psi)!;
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!new IpcClient().IsServiceReachableAsync(200).Result)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "service did not open its pipe");
+            Thread.Sleep(100);
+        }
+        return service;
+    }
+
+    private static void Terminate(Process service)
+    {
+        Process.Start("kill", $"-TERM {service.Id}")!.WaitForExit();
+        Assert.True(service.WaitForExit(15000), "service did not stop on SIGTERM");
+        Assert.Equal(0, service.ExitCode);
+    }
+
+    private JsonElement Status(string pipeline = "1") => JsonDocument.Parse(_env.Cli(null, "--pipeline", pipeline, "status").Out).RootElement;
+
+    private static void WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Thread.Sleep(200);
+        }
+    }
+
+    private void AddSlowView() =>
+        Pg.Exec(_source, "CREATE VIEW app.v_slow AS SELECT g AS id FROM generate_series(1, 6) g WHERE pg_sleep(1) IS NOT NULL");
+
+    [Fact]
+    public void SyncStopAndSecondSyncThroughThePipeThenCtrlCFallsBack()
+    {
+        AddSlowView();
+        Configure(c => c.Source.IncludeViews = true);
+        var service = StartService();
+        try
+        {
+            Assert.Equal("Triggered", _env.Cli(null, "sync").Out.Trim());
+            WaitFor(() => Status().GetProperty("running").GetBoolean());
+            var list = JsonDocument.Parse(_env.Cli(null, "pipelines").Out).RootElement[0];
+            Assert.True(list.GetProperty("running").GetBoolean());
+            Assert.Equal(JsonValueKind.String, list.GetProperty("nextRunUtc").ValueKind);
+
+            var second = _env.Cli(null, "sync");
+            Assert.Equal(1, second.Code);
+            Assert.Contains("A sync is already running", second.Err);
+
+            Assert.Equal("Stopping", _env.Cli(null, "stop").Out.Trim());
+            WaitFor(() => Status().GetProperty("lastResult").ValueKind == JsonValueKind.Object);
+            Assert.Equal("Cancelled", Status().GetProperty("lastResult").GetProperty("ErrorMessage").GetString());
+            Assert.Contains("Pipeline cancelled", _env.Cli(null, "logs").Out);
+
+            var idle = _env.Cli(null, "stop");
+            Assert.Equal(1, idle.Code);
+            Assert.Contains("No sync is running", idle.Err);
+            Assert.Equal(0, _env.Cli(null, "patch-config", "source.port=1434").Code);
+            Assert.Equal(1434, new ConfigStore(_env.ConfigPath).Load().Source.Port);
+        }
+        finally
+        {
+            Terminate(service);
+        }
+        var fallback = _env.Cli(null, "stop");
+        Assert.Contains("No scheduler in this process", fallback.Err);
+    }
+
+    [Fact]
+    public void ScheduledRunsFireOrAreSkippedWhenDisabled()
+    {
+        new PipelineRegistry(_env.ConfigPath).AddPipeline("Disabled");
+        var start = DateTime.UtcNow.AddSeconds(4).ToString("HH:mm:ss");
+        Configure(c => c.Settings.SyncStartTimeUtc = start);
+        Configure(c => { c.Settings.SyncStartTimeUtc = start; c.Settings.ScheduledSyncEnabled = false; }, pipelineId: 2);
+        var service = StartService();
+        try
+        {
+            WaitFor(() => Status("1").GetProperty("lastResult").ValueKind == JsonValueKind.Object &&
+                          Status("2").GetProperty("lastResult").ValueKind == JsonValueKind.Object);
+            var ran = _env.Cli(null, "logs").Out;
+            Assert.Contains("trigger=scheduled", ran);
+            Assert.Contains("Synced orders", ran);
+            Assert.Contains("Scheduled sync disabled", _env.Cli(null, "--pipeline", "2", "logs").Out);
+            Assert.Equal(3L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh.lines"));
+        }
+        finally
+        {
+            Terminate(service);
+        }
+    }
+
+    [Fact]
+    public void MaxConcurrentPipelinesQueuesTheSecondRun()
+    {
+        AddSlowView();
+        new PipelineRegistry(_env.ConfigPath).AddPipeline("Second");
+        Configure(c => c.Source.IncludeViews = true);
+        Configure(c => { c.Source.IncludeViews = true; c.Target.SchemaName = "wh2"; }, pipelineId: 2);
+        var root = JsonNode.Parse(File.ReadAllText(_env.ConfigPath))!.AsObject();
+        root["max_concurrent_pipelines"] = 1;
+        File.WriteAllText(_env.ConfigPath, root.ToJsonString());
+
+        var service = StartService();
+        try
+        {
+            Assert.Equal("Triggered", _env.Cli(null, "sync").Out.Trim());
+            WaitFor(() => Status("1").GetProperty("running").GetBoolean());
+            Assert.Equal("Triggered", _env.Cli(null, "--pipeline", "2", "sync").Out.Trim());
+            Thread.Sleep(3000);
+            var list = JsonDocument.Parse(_env.Cli(null, "pipelines").Out).RootElement;
+            Assert.Equal((true, false), (list[0].GetProperty("running").GetBoolean(), list[0].GetProperty("queued").GetBoolean()));
+            Assert.Equal((false, true), (list[1].GetProperty("running").GetBoolean(), list[1].GetProperty("queued").GetBoolean()));
+            _env.Cli(null, "stop");
+            WaitFor(() => Status("2").GetProperty("running").GetBoolean());
+            _env.Cli(null, "--pipeline", "2", "stop");
+        }
+        finally
+        {
+            Terminate(service);
+        }
+    }
+}
