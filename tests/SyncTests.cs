@@ -12,17 +12,6 @@ namespace RalriDor.Tests;
 /// </summary>
 public sealed class SyncTests : SourceAndWarehouse
 {
-    private static Task<IpcResponse> Send(string command) =>
-        new IpcDispatcher(new PipelineRegistry(null), null).HandleAsync(new IpcRequest { Command = command }, CancellationToken.None);
-
-    private async Task<string> SyncAsync()
-    {
-        var r = await Send("sync-now");
-        Assert.True(r.Ok, r.Error);
-        Assert.Equal(0, JsonDocument.Parse(r.Payload!).RootElement.GetProperty("TablesFailed").GetInt32());
-        return (await Send("get-logs")).Payload!;
-    }
-
     private string ColumnType(string db, string table, string column) => (string)Pg.Scalar(db,
         $"SELECT data_type FROM information_schema.columns WHERE table_schema = 'wh' AND table_name = '{table}' AND column_name = '{column}'")!;
 

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using Npgsql;
+using System.Text.Json;
 using RalriDor.Core.Configuration;
+using RalriDor.Core.Ipc;
 using RalriDor.Core.Models;
 using Xunit;
 
@@ -116,7 +118,7 @@ public abstract class SourceAndWarehouse : IDisposable
             """);
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         _env.Dispose();
         Pg.DropDatabase(_source);
@@ -144,4 +146,17 @@ public abstract class SourceAndWarehouse : IDisposable
         store.Save(cfg);
     }
 
+
+    protected static Task<IpcResponse> Send(string command) =>
+        new IpcDispatcher(new PipelineRegistry(null), null).HandleAsync(new IpcRequest { Command = command }, CancellationToken.None);
+
+    /// <summary>One whole run; returns that run's part of the log (runs in the same second share a file).</summary>
+    protected static async Task<string> SyncAsync()
+    {
+        var r = await Send("sync-now");
+        Assert.True(r.Ok, r.Error);
+        Assert.Equal(0, JsonDocument.Parse(r.Payload!).RootElement.GetProperty("TablesFailed").GetInt32());
+        var log = (await Send("get-logs")).Payload!;
+        return log[log.LastIndexOf("Pipeline started", StringComparison.Ordinal)..];
+    }
 }
