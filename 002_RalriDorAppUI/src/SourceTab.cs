@@ -84,7 +84,7 @@ public sealed class SourceTab : UserControl
         _config = config;
 
         _type.Items.AddRange(new object[] { "Adsolut", "Expert/M", "Other" });
-        _dbType.Items.AddRange(new object[] { "SQL Server" });
+        _dbType.Items.AddRange(new object[] { "SQL Server", "ODBC" });
         _authMode.Items.AddRange(new object[] { SqlAuthLabel, WindowsAuthLabel });
 
         _form = new TableLayoutPanel

@@ -93,7 +93,7 @@ public sealed class BigQueryClient : IDisposable
 
     public static BigQueryClient Create(string projectId, GoogleCredential credential)
     {
-        ArgumentNullException.ThrowIfNull(credential);
+        _ = credential ?? throw new ArgumentNullException(nameof(credential));
         return new BigQueryClient(projectId);
     }
 
@@ -212,7 +212,7 @@ public sealed class BigQueryClient : IDisposable
                     return new BigQueryJob($"Already Exists: Table {_projectId}:{datasetId}.{tableId} is not empty");
             }
             using var lines = new StreamReader(input);
-            while (await lines.ReadLineAsync(cancellationToken) is { } line)
+            while (await lines.ReadLineAsync() is { } line)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 using var _ = JsonDocument.Parse(line);

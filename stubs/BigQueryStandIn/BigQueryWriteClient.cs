@@ -113,7 +113,7 @@ public class BigQueryWriteClient
                 return response;
             }
 
-            await using var tx = await _conn!.BeginTransactionAsync();
+            using var tx = _conn!.BeginTransaction();
             var rows = request.ProtoRows?.Rows?.SerializedRows ?? new RepeatedField<ByteString>();
             for (var i = 0; i < rows.Count; i++)
             {
@@ -126,12 +126,12 @@ public class BigQueryWriteClient
                 }
                 catch (Exception ex) when (ex is PostgresException or InvalidProtocolBufferException or InvalidOperationException)
                 {
-                    await tx.RollbackAsync();
+                    tx.Rollback();
                     response.RowErrors.Add(new RowError { Index = i, Message = ex.Message });
                     return response;
                 }
             }
-            await tx.CommitAsync();
+            tx.Commit();
             return response;
         }
 
@@ -181,7 +181,7 @@ public class BigQueryWriteClient
                     FieldDescriptorProto.Types.Type.Bool => JsonValue.Create(input.ReadBool()),
                     FieldDescriptorProto.Types.Type.Int64 => JsonValue.Create(input.ReadInt64()),
                     FieldDescriptorProto.Types.Type.Double => JsonValue.Create(input.ReadDouble()),
-                    FieldDescriptorProto.Types.Type.Bytes => JsonValue.Create("\\x" + Convert.ToHexString(input.ReadBytes().ToByteArray())),
+                    FieldDescriptorProto.Types.Type.Bytes => JsonValue.Create("\\x" + BitConverter.ToString(input.ReadBytes().ToByteArray()).Replace("-", "")),
                     FieldDescriptorProto.Types.Type.String => JsonValue.Create(input.ReadString()),
                     _ => throw new InvalidOperationException($"Unsupported field type {field.Type} for '{field.Name}'"),
                 };

@@ -134,7 +134,7 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
     public async Task BeginBulkLoadAsync(string schemaName, string tableName, CancellationToken ct)
     {
         if (_tx != null) await _tx.DisposeAsync();
-        _tx = await (await ConnectionAsync(ct)).BeginTransactionAsync(ct);
+        _tx = (await ConnectionAsync(ct)).BeginTransaction();
     }
 
     public async Task CommitBulkLoadAsync(string schemaName, string tableName, CancellationToken ct)
