@@ -13,6 +13,8 @@ internal static class Program
         var services = new ServiceCollection()
             .AddSingleton(new ConfigStore())
             .BuildServiceProvider();
-        Application.Run(new TrayApplicationContext(services, openMainOnStart: true));
+        // Disposed here, while the display is still open, so that the tray icon is removed cleanly.
+        using var context = new TrayApplicationContext(services, openMainOnStart: true);
+        Application.Run(context);
     }
 }
