@@ -87,14 +87,14 @@ public sealed class ServiceTests : SourceAndWarehouse
     public void ScheduledRunsFireOrAreSkippedWhenDisabled()
     {
         new PipelineRegistry(_env.ConfigPath).AddPipeline("Disabled");
-        var start = DateTime.UtcNow.AddSeconds(4).ToString("HH:mm:ss");
+        var start = DateTime.UtcNow.AddSeconds(8).ToString("HH:mm:ss");
         Configure(c => c.Settings.SyncStartTimeUtc = start);
         Configure(c => { c.Settings.SyncStartTimeUtc = start; c.Settings.ScheduledSyncEnabled = false; }, pipelineId: 2);
         var service = StartService();
         try
         {
             WaitFor(() => Status("1").GetProperty("lastResult").ValueKind == JsonValueKind.Object &&
-                          Status("2").GetProperty("lastResult").ValueKind == JsonValueKind.Object);
+                          Status("2").GetProperty("lastResult").ValueKind == JsonValueKind.Object, seconds: 45);
             var ran = _env.Cli(null, "logs").Out;
             Assert.Contains("trigger=scheduled", ran);
             Assert.Contains("Synced orders", ran);

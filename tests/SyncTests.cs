@@ -37,10 +37,12 @@ public sealed class SyncTests : SourceAndWarehouse
         {
             c.Source.IncludeViews = true;
             c.Target.TablePrefix = "raw";
+            c.Settings.BatchSize = 2;
             c.Settings.SyncConfig = c.Settings.SyncLogs = true;
         });
         var log = await SyncAsync();
         Assert.Contains("Synced raw_orders | source=3 target=3", log);
+        Assert.Contains($"Insert batch raw_orders | {_source}.app.orders rows so far: 2", log);
         Assert.Contains("Synced raw_lines | source=3 target=3", log);
         Assert.Contains("Synced raw_v_good | source=3 target=3", log);
         Assert.Contains("View id column not unique", log);
