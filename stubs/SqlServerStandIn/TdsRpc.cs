@@ -25,7 +25,7 @@ internal static class TdsRpc
             values.Add((name, ReadValue(m, ref at)));
         }
         // sp_executesql's own parameters: the statement and the declarations; the rest are the values.
-        var parameters = values.Skip(2).Select((v, i) => (v.Name, v.Value)).ToList();
+        var parameters = values.Skip(2).ToList();
         return ((string)values[0].Value!, parameters);
     }
 

@@ -28,11 +28,12 @@ internal sealed class TdsSession : IAsyncDisposable
                     if (!await LoginAsync(message)) return;
                     break;
                 case SqlBatch:
-                    await SendAsync(await ExecuteAsync(Encoding.Unicode.GetString(message, SkipAllHeaders(message), message.Length - SkipAllHeaders(message)),
+                    var headers = AllHeadersLength(message);
+                    await SendAsync(await ExecuteAsync(Encoding.Unicode.GetString(message, headers, message.Length - headers),
                         new List<(string, object?)>(), rpc: false));
                     break;
                 case Rpc:
-                    var (sql, parameters) = TdsRpc.ParseExecuteSql(message, SkipAllHeaders(message));
+                    var (sql, parameters) = TdsRpc.ParseExecuteSql(message, AllHeadersLength(message));
                     await SendAsync(await ExecuteAsync(sql, parameters, rpc: true));
                     break;
                 case Attention:
@@ -46,7 +47,8 @@ internal sealed class TdsSession : IAsyncDisposable
         }
     }
 
-    private static int SkipAllHeaders(byte[] message) => BitConverter.ToInt32(message, 0);
+    /// <summary>Batches and RPCs start with ALL_HEADERS, whose first DWORD is its own total length.</summary>
+    private static int AllHeadersLength(byte[] message) => BitConverter.ToInt32(message, 0);
 
     private async Task<(byte Type, byte[] Message)> ReadMessageAsync()
     {
