@@ -28,9 +28,12 @@ public sealed class TrayAppTests : SourceAndWarehouse
     private static string Run(string display, params string[] args)
     {
         using var p = Start("xdotool", display, args);
-        var output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(30000), "xdotool hung");
-        return output.Trim();
+        if (!p.WaitForExit(30000))
+        {
+            p.Kill();
+            Assert.Fail("xdotool timed out: " + string.Join(" ", args));
+        }
+        return p.StandardOutput.ReadToEnd().Trim();
     }
 
     [Fact]
@@ -39,6 +42,7 @@ public sealed class TrayAppTests : SourceAndWarehouse
         Configure(_ => { });
         using var xvfb = Start("Xvfb", null, "-displayfd", "1", "-screen", "0", "1280x900x24");
         var display = ":" + xvfb.StandardOutput.ReadLine();
+        Assert.True(File.Exists(AppExe()), AppExe());
         using var app = Start("mono", display, AppExe());
         try
         {
