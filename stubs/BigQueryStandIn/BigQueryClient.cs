@@ -145,20 +145,12 @@ public sealed class BigQueryClient : IDisposable
     public Task<BigQueryTable> GetTableAsync(string datasetId, string tableId, GetTableOptions? options = null, CancellationToken cancellationToken = default) =>
         WithConnectionAsync(async conn =>
         {
-            await using var cmd = Command(conn,
-                "SELECT a.attname, format_type(a.atttypid, NULL) FROM pg_attribute a " +
-                "WHERE a.attrelid = to_regclass($1) AND a.attnum > 0 AND NOT a.attisdropped ORDER BY a.attnum",
-                Warehouse.Qualify(datasetId, tableId));
+            var columns = await Warehouse.ColumnsAsync(conn, Warehouse.Qualify(datasetId, tableId), cancellationToken)
+                          ?? throw Warehouse.NotFound($"Not found: Table {_projectId}:{datasetId}.{tableId}");
             var schema = new Data.TableSchema();
-            await using (var reader = await cmd.ExecuteReaderAsync(cancellationToken))
-            {
-                while (await reader.ReadAsync(cancellationToken))
-                    schema.Fields.Add(new Data.TableFieldSchema { Name = reader.GetString(0), Type = Warehouse.BigQueryType(reader.GetString(1)) });
-            }
-            await using var exists = Command(conn, "SELECT to_regclass($1) IS NOT NULL", Warehouse.Qualify(datasetId, tableId));
-            return (bool)(await exists.ExecuteScalarAsync(cancellationToken))!
-                ? new BigQueryTable(schema)
-                : throw Warehouse.NotFound($"Not found: Table {_projectId}:{datasetId}.{tableId}");
+            foreach (var (name, type) in columns)
+                schema.Fields.Add(new Data.TableFieldSchema { Name = name, Type = Warehouse.BigQueryType(type) });
+            return new BigQueryTable(schema);
         }, cancellationToken);
 
     public Task<BigQueryTable> CreateTableAsync(string datasetId, string tableId, Data.TableSchema schema, CreateTableOptions? options = null, CancellationToken cancellationToken = default) =>
@@ -200,8 +192,7 @@ public sealed class BigQueryClient : IDisposable
         WithConnectionAsync(async conn =>
         {
             var table = Warehouse.Qualify(datasetId, tableId);
-            await using var exists = Command(conn, "SELECT to_regclass($1) IS NOT NULL", table);
-            if (!(bool)(await exists.ExecuteScalarAsync(cancellationToken))!)
+            if (await Warehouse.ColumnsAsync(conn, table, cancellationToken) is null)
                 return new BigQueryJob($"Not found: Table {_projectId}:{datasetId}.{tableId}");
 
             await using var tx = await conn.BeginTransactionAsync(cancellationToken);
@@ -216,7 +207,7 @@ public sealed class BigQueryClient : IDisposable
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 using var _ = JsonDocument.Parse(line);
-                await using var insert = Command(conn, $"INSERT INTO {table} SELECT * FROM json_populate_record(NULL::{table}, $1::json)", line);
+                await using var insert = Command(conn, Warehouse.InsertJsonRow(table), line);
                 await insert.ExecuteNonQueryAsync(cancellationToken);
             }
             await tx.CommitAsync(cancellationToken);

@@ -73,7 +73,6 @@ public class BigQueryWriteClient
         private NpgsqlConnection? _conn;
         private string _table = "";
         private DescriptorProto? _schema;
-        private HashSet<string>? _tableColumns;
 
         internal AppendRowsStream()
         {
@@ -119,8 +118,7 @@ public class BigQueryWriteClient
             {
                 try
                 {
-                    await using var insert = new NpgsqlCommand(
-                        $"INSERT INTO {_table} SELECT * FROM json_populate_record(NULL::{_table}, $1::json)", _conn, tx);
+                    await using var insert = new NpgsqlCommand(Warehouse.InsertJsonRow(_table), _conn, tx);
                     insert.Parameters.Add(new NpgsqlParameter { Value = Decode(rows[i]).ToJsonString() });
                     await insert.ExecuteNonQueryAsync();
                 }
@@ -145,18 +143,13 @@ public class BigQueryWriteClient
                       ?? throw new InvalidOperationException("The first append of a stream must carry the writer schema");
             _table = Warehouse.Qualify(parts[3], parts[5]);
             var conn = await Warehouse.OpenAsync(parts[1], CancellationToken.None);
-            await using var cmd = new NpgsqlCommand(
-                "SELECT attname FROM pg_attribute WHERE attrelid = to_regclass($1) AND attnum > 0 AND NOT attisdropped", conn);
-            cmd.Parameters.Add(new NpgsqlParameter { Value = _table });
-            _tableColumns = new HashSet<string>(StringComparer.Ordinal);
-            await using (var reader = await cmd.ExecuteReaderAsync())
-                while (await reader.ReadAsync()) _tableColumns.Add(reader.GetString(0));
-            if (_tableColumns.Count == 0)
+            var columns = await Warehouse.ColumnsAsync(conn, _table, CancellationToken.None);
+            if (columns is null)
             {
                 await conn.DisposeAsync();
                 throw new InvalidOperationException($"Requested entity was not found: table {parts[3]}.{parts[5]}");
             }
-            var unknown = _schema.Field.FirstOrDefault(f => !_tableColumns.Contains(f.Name));
+            var unknown = _schema.Field.FirstOrDefault(f => columns.All(c => c.Name != f.Name));
             if (unknown is not null)
             {
                 await conn.DisposeAsync();

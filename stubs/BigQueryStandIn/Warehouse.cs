@@ -67,6 +67,29 @@ internal static class Warehouse
         }
     }
 
+    /// <summary>The table's columns as (name, PostgreSQL type) in order, or null when there is no such table.</summary>
+    public static async Task<List<(string Name, string Type)>?> ColumnsAsync(NpgsqlConnection conn, string table, CancellationToken ct)
+    {
+        await using var cmd = new NpgsqlCommand(
+            "SELECT a.attname, format_type(a.atttypid, NULL) FROM pg_class c " +
+            "LEFT JOIN pg_attribute a ON a.attrelid = c.oid AND a.attnum > 0 AND NOT a.attisdropped " +
+            "WHERE c.oid = to_regclass($1) ORDER BY a.attnum", conn);
+        cmd.Parameters.Add(new NpgsqlParameter { Value = table });
+        var columns = new List<(string Name, string Type)>();
+        var found = false;
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct))
+        {
+            found = true;
+            if (!reader.IsDBNull(0)) columns.Add((reader.GetString(0), reader.GetString(1)));
+        }
+        return found ? columns : null;
+    }
+
+    /// <summary>Inserts one row given as a JSON object keyed by column name (parameter $1).</summary>
+    public static string InsertJsonRow(string table) =>
+        $"INSERT INTO {table} SELECT * FROM json_populate_record(NULL::{table}, $1::json)";
+
     public static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     public static string Qualify(string dataset, string table) => Quote(dataset) + "." + Quote(table);
