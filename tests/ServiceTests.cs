@@ -47,10 +47,14 @@ public sealed class ServiceTests : SourceAndWarehouse
         Pg.Exec(_source, "CREATE VIEW app.v_slow AS SELECT g AS id FROM generate_series(1, 6) g WHERE pg_sleep(1) IS NOT NULL");
 
     [Fact]
-    public void SyncStopAndSecondSyncThroughThePipeThenCtrlCFallsBack()
+    public async Task SyncStopDuringTheOnlyTableAndSecondSyncThroughThePipeThenCtrlCFallsBack()
     {
-        AddSlowView();
-        Configure(c => c.Source.IncludeViews = true);
+        // The only table; the warehouse slows its COPY per row, so the stop lands mid-COPY.
+        Pg.Exec(_source, "CREATE SCHEMA solo; CREATE TABLE solo.events AS SELECT g AS id FROM generate_series(1, 2000) g");
+        Configure(c => c.Source.SchemaName = "solo");
+        await SyncAsync();
+        Pg.Exec(_warehouse, "CREATE FUNCTION wh.slow() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN PERFORM pg_sleep(0.005); RETURN NEW; END $$; " +
+                            "CREATE TRIGGER slow BEFORE INSERT ON wh.events FOR EACH ROW EXECUTE FUNCTION wh.slow()");
         var service = StartService();
         try
         {
@@ -64,10 +68,13 @@ public sealed class ServiceTests : SourceAndWarehouse
             Assert.Equal(1, second.Code);
             Assert.Contains("A sync is already running", second.Err);
 
+            WaitFor(() => (long)Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM pg_stat_progress_copy WHERE datname = current_database()")! > 0);
             Assert.Equal("Stopping", _env.Cli(null, "stop").Out.Trim());
             WaitFor(() => Status().GetProperty("lastResult").ValueKind == JsonValueKind.Object);
             Assert.Equal("Cancelled", Status().GetProperty("lastResult").GetProperty("ErrorMessage").GetString());
-            Assert.Contains("Pipeline cancelled", _env.Cli(null, "logs").Out);
+            var log = _env.Cli(null, "logs").Out;
+            Assert.Contains("Pipeline cancelled", log);
+            Assert.DoesNotContain("ERROR", log);
 
             var idle = _env.Cli(null, "stop");
             Assert.Equal(1, idle.Code);

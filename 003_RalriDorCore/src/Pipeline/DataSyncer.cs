@@ -52,7 +52,7 @@ public sealed class DataSyncer
 
                 await SyncOneAsync(plan, effectiveBatchSize, ct);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // One broken table (unreachable source, schema error,
                 // quota/throttle exhaustion...) must not stop the run — the

@@ -155,8 +155,9 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
         catch when (_tx != null)
         {
             // A failed COPY aborts the bulk-load transaction; roll it back so the connection stays
-            // usable for the next table and the metadata writes.
-            await _tx.RollbackAsync(CancellationToken.None);
+            // usable for the next table and the metadata writes. A cancelled COPY may already have
+            // ended the transaction; the COPY's own exception is the one that propagates.
+            try { await _tx.RollbackAsync(CancellationToken.None); } catch { }
             await _tx.DisposeAsync();
             _tx = null;
             throw;
