@@ -1,11 +1,12 @@
 using System.Diagnostics;
+using RalriDor.Core.Configuration;
 using Xunit;
 
 namespace RalriDor.Tests;
 
 /// <summary>
 /// The tray app (a net48 WinForms exe) run under Mono on its own Xvfb display, driven with xdotool
-/// as a user would: Settings tab, Sync now.
+/// as a user would: Settings tab, start time and Save, Sync now.
 /// </summary>
 public sealed class TrayAppTests : SourceAndWarehouse
 {
@@ -50,6 +51,11 @@ public sealed class TrayAppTests : SourceAndWarehouse
             Thread.Sleep(1500);
             Run(display, "mousemove", "--window", window, "130", "10", "click", "1"); // Settings tab
             Thread.Sleep(1000);
+            Run(display, "mousemove", "--window", window, "230", "93", "click", "1", "sleep", "0.3", "key", "Up"); // start time 03:00 -> 04:00
+            Run(display, "mousemove", "--window", window, "250", "93", "click", "1", "sleep", "0.3", "key", "--repeat", "15", "Up"); // -> 04:15
+            Run(display, "mousemove", "--window", window, "272", "195", "click", "1"); // Save
+            Thread.Sleep(1000);
+            Assert.Equal("04:15:00", new ConfigStore(_env.ConfigPath).Load().Settings.SyncStartTimeUtc);
             Run(display, "mousemove", "--window", window, "388", "195", "click", "1"); // Sync now
 
             var deadline = DateTime.UtcNow.AddSeconds(60);

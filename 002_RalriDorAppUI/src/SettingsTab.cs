@@ -13,7 +13,7 @@ public sealed class SettingsTab : UserControl
     private readonly System.Windows.Forms.Timer _runStateTimer;
 
     private readonly ComboBox _frequency = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 };
-    private readonly DateTimePicker _startTime = new() { Format = DateTimePickerFormat.Custom, ShowUpDown = true, Width = 120 };
+    private readonly DateTimePicker _startTime = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true, Width = 120 };
     private readonly CheckBox _enabled = new() { Text = "Scheduled sync enabled", AutoSize = true };
     private readonly CheckBox _syncConfig = new() { Text = "Push config.json to target (writes the redacted config to a __config table)", AutoSize = true };
     private readonly CheckBox _syncLogs = new() { Text = "Push logs to target (writes per-run log lines to a __logs table)", AutoSize = true };
