@@ -51,7 +51,7 @@ public sealed class ServiceTests : SourceAndWarehouse
     {
         // The only table; the warehouse slows its COPY per row, so the stop lands mid-COPY.
         Pg.Exec(_source, "CREATE SCHEMA solo; CREATE TABLE solo.events AS SELECT g AS id FROM generate_series(1, 2000) g");
-        Configure(c => c.Source.SchemaName = "solo");
+        Configure(c => { c.Source.SchemaName = "solo"; c.Settings.SyncLogs = true; });
         await SyncAsync();
         Pg.Exec(_warehouse, "CREATE FUNCTION wh.slow() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN PERFORM pg_sleep(0.005); RETURN NEW; END $$; " +
                             "CREATE TRIGGER slow BEFORE INSERT ON wh.events FOR EACH ROW EXECUTE FUNCTION wh.slow()");
@@ -75,6 +75,9 @@ public sealed class ServiceTests : SourceAndWarehouse
             var log = _env.Cli(null, "logs").Out;
             Assert.Contains("Pipeline cancelled", log);
             Assert.DoesNotContain("ERROR", log);
+            var shipped = Pg.Scalar(_warehouse, "SELECT string_agg(action, '|') FROM wh.__logs WHERE run_start = " +
+                                                        "(SELECT run_start FROM wh.__logs WHERE action = 'Pipeline cancelled')") as string;
+            Assert.Contains("Truncate events", shipped);
 
             var idle = _env.Cli(null, "stop");
             Assert.Equal(1, idle.Code);

@@ -38,7 +38,8 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
 
     private async Task<NpgsqlConnection> ConnectionAsync(CancellationToken ct)
     {
-        if (_conn != null) return _conn;
+        if (_conn?.State == System.Data.ConnectionState.Open) return _conn;
+        if (_conn != null) await _conn.DisposeAsync();
         var conn = new NpgsqlConnection(ConnectionString(_config.DbName));
         await conn.OpenAsync(ct);
         return _conn = conn;
