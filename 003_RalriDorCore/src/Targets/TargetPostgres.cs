@@ -7,7 +7,8 @@ namespace RalriDor.Core.Targets;
 
 /// <summary>
 /// PostgreSQL target (catalog == database, schema == schema). One connection per target instance,
-/// opened on first use; a bulk load (Begin/CommitBulkLoadAsync) is one transaction and its rows go
+/// opened on first use and reopened when it breaks (a cancelled COPY breaks it); a bulk load
+/// (Begin/CommitBulkLoadAsync) is one transaction and its rows go
 /// in through binary COPY.
 /// </summary>
 public sealed class TargetPostgres : ITarget, IAsyncDisposable
