@@ -123,7 +123,7 @@ public sealed class ServiceTests : SourceAndWarehouse
         AddSlowView();
         new PipelineRegistry(_env.ConfigPath).AddPipeline("Second");
         Configure(c => c.Source.IncludeViews = true);
-        Configure(c => { c.Source.IncludeViews = true; c.Target.SchemaName = "wh2"; }, pipelineId: 2);
+        Configure(c => { c.Source.IncludeViews = true; c.Target.SchemaName = "wh2"; c.Settings.SyncLogs = true; }, pipelineId: 2);
         var root = JsonNode.Parse(File.ReadAllText(_env.ConfigPath))!.AsObject();
         root["max_concurrent_pipelines"] = 1;
         File.WriteAllText(_env.ConfigPath, root.ToJsonString());
@@ -140,11 +140,12 @@ public sealed class ServiceTests : SourceAndWarehouse
             Assert.Equal((false, true), (list[1].GetProperty("running").GetBoolean(), list[1].GetProperty("queued").GetBoolean()));
             _env.Cli(null, "stop");
             WaitFor(() => Status("2").GetProperty("running").GetBoolean());
-            _env.Cli(null, "--pipeline", "2", "stop");
         }
         finally
         {
             Terminate(service);
         }
+        // SIGTERM cancels the run in flight, and the service waits for it to ship its last log lines.
+        Assert.Equal(1L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh2.__logs WHERE action = 'Pipeline cancelled'"));
     }
 }

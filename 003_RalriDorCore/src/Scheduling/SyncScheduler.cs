@@ -440,10 +440,10 @@ public sealed class SyncScheduler
                 }, CancellationToken.None);
                 lock (running) running.Add(task);
             }
-            // Wakes after at most 2 seconds, or sooner on TriggerNow. Cancelling ct makes
-            // WaitAsync throw, so the WhenAll below is reached only if the loop condition ends it
-            // first.
-            await _wake.WaitAsync(TimeSpan.FromSeconds(2), ct);
+            // Wakes after at most 2 seconds, or sooner on TriggerNow. Cancelling ct ends the wait
+            // and then the loop, so the WhenAll below still awaits the runs in flight.
+            try { await _wake.WaitAsync(TimeSpan.FromSeconds(2), ct); }
+            catch (OperationCanceledException) { }
         }
         await Task.WhenAll(running); // let in-flight pipelines finish their current table
     }
