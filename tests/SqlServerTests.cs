@@ -102,6 +102,15 @@ public sealed class SqlServerTests : SourceAndWarehouse
                 "SELECT string_agg(a.attname, ',' ORDER BY array_position(i.indkey, a.attnum)) FROM pg_index i " +
                 "JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = ANY(i.indkey) WHERE i.indrelid = 'wh.lines'::regclass AND i.indisprimary"));
 
+            // A database that fails discovery for one run keeps its mappings.
+            Pg.Exec("postgres", $"ALTER DATABASE \"{second}\" ALLOW_CONNECTIONS false");
+            Pg.Exec("postgres", $"SELECT pg_terminate_backend(pid) FROM pg_stat_activity WHERE datname = '{second}'");
+            await Send("sync-now");
+            Assert.Contains($"ERROR [Source] Discover database {second}", (await Send("get-logs")).Payload);
+            Assert.Contains(new ConfigStore(_env.ConfigPath).Load().TableMappings, m => m.SourceDbName == second);
+            Pg.Exec("postgres", $"ALTER DATABASE \"{second}\" ALLOW_CONNECTIONS true");
+            Microsoft.Data.SqlClient.SqlConnection.ClearAllPools();
+
             ConfigureSqlServer(c => { c.Source.MultiDbStrategy = "separate"; c.Target.SchemaName = "sep"; });
             var separate = await SyncAsync();
             Assert.Contains($"Synced {_source}_app_lines | source=3 target=3", separate);

@@ -27,6 +27,9 @@ public sealed class SchemaManager
     // down; callers read this after SynchronizeAsync returns to decide whether to flag the run.
     public int SchemaSyncFailures { get; private set; }
 
+    // Databases whose discovery failed this run; their saved mappings are not pruned.
+    private readonly HashSet<string> _undiscoveredDbs = new(StringComparer.OrdinalIgnoreCase);
+
     public SchemaManager(ISource source, ITarget target, AppConfig config, RunLogger log)
     {
         _source = source;
@@ -178,8 +181,9 @@ public sealed class SchemaManager
         var discovered = new HashSet<string>(refs.Select(RefKey), StringComparer.OrdinalIgnoreCase);
         // The discovery set comes from the current keyword filters, so narrowing a filter removes
         // the mappings of the excluded tables; tables whose schema step threw are still in the
-        // discovery set and keep their mappings.
-        var prunedCount = _config.TableMappings.RemoveAll(m => !discovered.Contains(MappingKey(m)));
+        // discovery set, and those of a database whose discovery failed are skipped, so both keep
+        // their mappings.
+        var prunedCount = _config.TableMappings.RemoveAll(m => !discovered.Contains(MappingKey(m)) && !_undiscoveredDbs.Contains(m.SourceDbName));
         if (prunedCount > 0)
         {
             _log.Info(LogSource.Pipeline, "Prune table mappings",
@@ -221,7 +225,7 @@ public sealed class SchemaManager
 
     /// <summary>
     /// A failure inside one database is counted and skipped. That database's tables then drop out
-    /// of refs, so their mappings are pruned later in SynchronizeAsync.
+    /// of refs for this run; their mappings are kept.
     /// </summary>
     private async Task<List<SourceTableRef>> DiscoverAllAsync(CancellationToken ct)
     {
@@ -267,6 +271,7 @@ public sealed class SchemaManager
             {
                 _log.Error(LogSource.Source, $"Discover database {db}", ex.Message);
                 SchemaSyncFailures++;
+                _undiscoveredDbs.Add(db);
             }
         }
         _log.Info(LogSource.Source, "Discover tables total", $"{refs.Count} table(s) across {dbs.Count} database(s)");
@@ -330,15 +335,14 @@ public sealed class SchemaManager
 
         // Source metadata is stored in the profile JSON. For ODBC sources the engine can split the
         // physical name into db/schema, but profiles may also keep the original dotted name with the
-        // db/schema fields empty. Treat that malformed ODBC row as the same mapping.
-        var sourceIsOdbc = string.Equals(_config.Source.DbType, "ODBC", StringComparison.OrdinalIgnoreCase);
-        // Matching is by table name first. For ODBC the db and schema are ignored entirely, so two
-        // ODBC tables with the same name in different schemas resolve to the same mapping. For
-        // other sources an empty stored db or schema acts as a wildcard.
+        // db/schema fields empty. The empty-field wildcard below treats that malformed ODBC row as
+        // the same mapping.
+        // Matching is by table name first; an empty stored db or schema acts as a wildcard, so two
+        // tables with the same name in different schemas keep their own mappings.
         var mapping = _config.TableMappings.FirstOrDefault(m =>
             string.Equals(m.SourceTableName, sourceTable, StringComparison.OrdinalIgnoreCase) &&
-            (sourceIsOdbc || string.IsNullOrEmpty(m.SourceDbName) || string.Equals(m.SourceDbName, tref.Db, StringComparison.OrdinalIgnoreCase)) &&
-            (sourceIsOdbc || string.IsNullOrEmpty(m.SourceSchemaName) || string.Equals(m.SourceSchemaName, tref.Schema, StringComparison.OrdinalIgnoreCase)));
+            (string.IsNullOrEmpty(m.SourceDbName) || string.Equals(m.SourceDbName, tref.Db, StringComparison.OrdinalIgnoreCase)) &&
+            (string.IsNullOrEmpty(m.SourceSchemaName) || string.Equals(m.SourceSchemaName, tref.Schema, StringComparison.OrdinalIgnoreCase)));
 
         // All-databases mode (without merging) applies the prefix to the whole source-qualified name;
         // otherwise the prefix is applied to the plain source table name.
