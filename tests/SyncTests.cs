@@ -61,20 +61,25 @@ public sealed class SyncTests : SourceAndWarehouse
         Assert.DoesNotContain("Create target table", second);
         Assert.Equal(3L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh.raw_orders"));
 
-        Pg.Exec(_source, "ALTER TABLE app.lines ADD COLUMN extra text DEFAULT 'x'; ALTER TABLE app.lines ALTER COLUMN qty TYPE numeric;");
+        Pg.Exec(_source, "ALTER TABLE app.lines ADD COLUMN extra text DEFAULT 'x'; ALTER TABLE app.lines ALTER COLUMN qty TYPE numeric; " +
+                         "ALTER TABLE app.orders ALTER COLUMN stamp TYPE timestamp;");
         var drift = await SyncAsync();
         Assert.Contains("Add column | wh.raw_lines.extra text", drift);
         Assert.Contains("Alter column type | wh.raw_lines.qty integer -> numeric", drift);
+        Assert.Equal("timestamp with time zone", ColumnType(_warehouse, "raw_orders", "stamp"));
         Assert.Equal("x", Pg.Scalar(_warehouse, "SELECT extra FROM wh.raw_lines LIMIT 1"));
     }
 
     [Fact]
     public async Task MergedTablesCarrySourceColumnsAndCompositeKey()
     {
+        Pg.Exec(_source, "CREATE SCHEMA app2; CREATE TABLE app2.lines (order_id integer, line_no integer, qty integer, PRIMARY KEY (order_id, line_no)); " +
+                         "INSERT INTO app2.lines VALUES (1,1,50);");
         Configure(c => { c.Source.SyncMode = "all"; c.Source.MultiDbStrategy = "merge"; c.Source.TableIncludeKeywords = "lines"; });
         var log = await SyncAsync();
-        Assert.Contains("Synced lines | source=3 target=3", log);
+        Assert.Contains("Synced lines | source=4 target=4", log);
         Assert.Equal(3L, Pg.Scalar(_warehouse, $"SELECT COUNT(*) FROM wh.lines WHERE source_db = '{_source}' AND source_schema = 'app'"));
+        Assert.Equal(50, Pg.Scalar(_warehouse, "SELECT qty FROM wh.lines WHERE source_schema = 'app2'"));
         Assert.Equal("source_db,source_schema,order_id,line_no", Pg.Scalar(_warehouse,
             "SELECT string_agg(a.attname, ',' ORDER BY array_position(i.indkey, a.attnum)) FROM pg_index i " +
             "JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = ANY(i.indkey) WHERE i.indrelid = 'wh.lines'::regclass AND i.indisprimary"));
