@@ -19,7 +19,7 @@ public static class GenericTypes
         GenericType.Bool => 0,
         GenericType.Int or GenericType.Long or GenericType.Float or GenericType.Decimal => 1,
         // Date/Time/DateTime/DateTimeOffset are one family: merging them
-        // picks the higher rank below.
+        // picks the higher rank below (Date with Time gives Varchar).
         GenericType.Date or GenericType.Time or GenericType.DateTime or GenericType.DateTimeOffset => 2,
         GenericType.Uuid => 3,
         GenericType.Bytes => 4,
@@ -29,8 +29,8 @@ public static class GenericTypes
     };
 
     /// <summary>
-    /// Date and Time share rank 6, and DateTime and DateTimeOffset share 7. Merging two types of
-    /// equal rank returns b, so the result depends on argument order.
+    /// Date and Time share rank 6, as neither holds the other; DateTimeOffset outranks DateTime so
+    /// that a merge keeps the offset.
     /// </summary>
     private static readonly Dictionary<GenericType, int> Rank = new()
     {
@@ -42,7 +42,7 @@ public static class GenericTypes
         [GenericType.Date]           = 6,
         [GenericType.Time]           = 6,
         [GenericType.DateTime]       = 7,
-        [GenericType.DateTimeOffset] = 7,
+        [GenericType.DateTimeOffset] = 8,
         [GenericType.Uuid]           = 8,
         [GenericType.Bytes]          = 9,
         [GenericType.Json]           = 10,
@@ -62,7 +62,7 @@ public static class GenericTypes
         if (IsNumeric(a) && IsNumeric(b)) return Rank[a] <= Rank[b] ? b : a;
         // Varchar has family 99 and every other type has a lower family number, so anything merged
         // with Varchar stays Varchar.
-        if (Family(a) != Family(b)) return GenericType.Varchar;
+        if (Family(a) != Family(b) || Rank[a] == Rank[b]) return GenericType.Varchar;
         return Rank[a] <= Rank[b] ? b : a;
     }
 }
