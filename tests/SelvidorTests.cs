@@ -37,5 +37,10 @@ public sealed class SelvidorTests
         var down = await new SelvidorTargetConfigClient(new HttpClient(new Handler(() => throw new HttpRequestException("refused"))))
             .RedeemCodeAsync("x");
         Assert.Equal((false, "Could not reach Selvidor: refused"), (down.Success, down.ErrorMessage));
+
+        // HttpClient reports its own timeout as a cancellation that the caller did not ask for.
+        var timedOut = await new SelvidorTargetConfigClient(new HttpClient(new Handler(() => throw new TaskCanceledException("timed out"))))
+            .RedeemCodeAsync("x");
+        Assert.Equal((false, "Could not reach Selvidor: timed out"), (timedOut.Success, timedOut.ErrorMessage));
     }
 }

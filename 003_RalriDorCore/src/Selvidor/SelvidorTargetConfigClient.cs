@@ -36,9 +36,9 @@ public sealed class SelvidorTargetConfigClient {
             using var content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
             resp = await _http.PostAsync(Endpoint, content, ct);
             body = await resp.Content.ReadAsStringAsync(ct);
-        } catch (Exception ex) when (ex is not OperationCanceledException) {
-            // Cancellation is excluded from the filter so a cancelled redeem still throws instead
-            // of reading as a connection failure.
+        } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) {
+            // The caller's own cancellation is excluded from the filter so a cancelled redeem still
+            // throws; an HttpClient timeout reads as a connection failure.
             return new SelvidorRedeemResult { Success = false, ErrorMessage = "Could not reach Selvidor: " + ex.Message };
         }
 
@@ -64,9 +64,9 @@ public sealed class SelvidorTargetConfigClient {
                 root.ValueKind == JsonValueKind.Object &&
                 root.TryGetProperty("target", out var target) &&
                 target.ValueKind == JsonValueKind.Object) {
-                // The key can be any JSON value, object or string, and is kept as raw text rather
-                // than being interpreted here.
-                if (!target.TryGetProperty("key", out var key) || key.ValueKind == JsonValueKind.Undefined) {
+                // The key can be any JSON value but null, object or string, and is kept as raw text
+                // rather than being interpreted here.
+                if (!target.TryGetProperty("key", out var key) || key.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null) {
                     return new SelvidorRedeemResult {
                         Success = false,
                         ErrorMessage = "Selvidor's response did not include a service-account key."
