@@ -14,6 +14,10 @@ public sealed class RegistryTests : IDisposable
     [Fact]
     public void AddRenameMovesLogFolderAndDeleteRefusesTheLast()
     {
+        // A holder that died with the config lock leaves it abandoned; the next holder takes it.
+        var dead = new Thread(() => new Mutex(false, @"Global\RalriDor.ConfigWrite").WaitOne());
+        dead.Start();
+        dead.Join();
         var registry = new PipelineRegistry(_env.ConfigPath);
         var added = registry.AddPipeline("Sales");
         Assert.Equal(2, added.Id);
@@ -21,7 +25,11 @@ public sealed class RegistryTests : IDisposable
         var oldDir = RunLogger.PipelineLogDirectory(2, "Sales");
         Directory.CreateDirectory(oldDir);
         File.WriteAllText(Path.Combine(oldDir, "sync-old.log"), "x");
-        registry.RenamePipeline(2, "Revenue");
+        Exception? error = null;
+        var other = new Thread(() => { try { registry.RenamePipeline(2, "Revenue"); } catch (Exception ex) { error = ex; } });
+        other.Start();
+        other.Join();
+        Assert.Null(error);
         Assert.Equal("Revenue", registry.Find(2)!.Name);
         Assert.False(Directory.Exists(oldDir));
         Assert.True(File.Exists(Path.Combine(RunLogger.PipelineLogDirectory(2, "Revenue"), "sync-old.log")));

@@ -353,6 +353,11 @@ public sealed class PipelineRegistry
         {
             acquired = mutex.WaitOne(TimeSpan.FromSeconds(5));
         }
+        catch (AbandonedMutexException)
+        {
+            // A process died holding the lock; the wait still made this thread its owner.
+            acquired = true;
+        }
         catch (Exception ex)
         {
             mutex.Dispose();
