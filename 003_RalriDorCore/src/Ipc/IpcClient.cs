@@ -30,14 +30,16 @@ public sealed class IpcClient
         await pipe.FlushAsync(ct);
 
         var ms = new byte[4 * 1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(ms.Length)];
+        var decoder = Encoding.UTF8.GetDecoder();
         var sb = new StringBuilder();
         while (true)
         {
-            // Reads until the peer closes the pipe or a chunk ends in a newline. A multi-byte
-            // UTF-8 character split across two reads would be decoded in pieces here.
+            // Reads until the peer closes the pipe or a chunk ends in a newline. One decoder for
+            // the whole response keeps a multi-byte UTF-8 character split across two reads whole.
             int read = await pipe.ReadAsync(ms, ct);
             if (read == 0) break;
-            sb.Append(Encoding.UTF8.GetString(ms, 0, read));
+            sb.Append(chars, 0, decoder.GetChars(ms, 0, read, chars, 0));
             if (sb.Length > 0 && sb[^1] == '\n') break;
         }
         // An empty reply, as when the server closes without writing, yields null, the same as an

@@ -125,6 +125,9 @@ public sealed class IpcServer
     private static async Task<string> ReadLineAsync(NamedPipeServerStream server, CancellationToken ct)
     {
         var buffer = new byte[4096];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        // One decoder for the whole line keeps a character split across two reads whole.
+        var decoder = Encoding.UTF8.GetDecoder();
         var sb = new StringBuilder();
 
         while (true)
@@ -134,7 +137,7 @@ public sealed class IpcServer
             var bytesRead = await server.ReadAsync(buffer, ct).ConfigureAwait(false);
             if (bytesRead == 0) break;
 
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+            sb.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
             if (sb.Length > 0 && sb[^1] == '\n') break;
         }
 
