@@ -36,9 +36,10 @@ public sealed class RunLogger : IDisposable
         // File names have one-second resolution; two runs starting in the same second share a
         // file, and Append keeps both.
         var logFilePath = Path.Combine(LogDirectory, $"sync-{RunStartUtc:yyyy-MM-dd_HH-mm-ss}.log");
-        // FileShare.Read lets ReadNewestLogAsync open the active log while this writer holds it;
-        // AutoFlush makes each line visible at once.
-        _writer = new StreamWriter(new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.Read)) { AutoFlush = true };
+        // FileShare.ReadWrite lets ReadNewestLogAsync open the active log while this writer holds
+        // it, and a second run in the same second append to it; AutoFlush makes each line visible
+        // at once.
+        _writer = new StreamWriter(new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
     }
 
     /// <summary>
