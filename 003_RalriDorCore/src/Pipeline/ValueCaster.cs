@@ -25,6 +25,7 @@ public static class ValueCaster
             GenericType.Time => value is TimeSpan t ? t : value is DateTime dt ? dt.TimeOfDay : TimeSpan.Parse(value.ToString()!, inv),
             GenericType.DateTime => ToDateTime(value),
             GenericType.DateTimeOffset => value is DateTimeOffset o ? o
+                : value is DateTime { Kind: DateTimeKind.Local } local ? new DateTimeOffset(local)
                 : new DateTimeOffset(DateTime.SpecifyKind(ToDateTime(value), DateTimeKind.Utc)),
             GenericType.Uuid => value is Guid g ? g : Guid.Parse(value.ToString()!),
             GenericType.Bytes => value is byte[] b ? b : Convert.FromBase64String(value.ToString()!),

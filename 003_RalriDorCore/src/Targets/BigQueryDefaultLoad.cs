@@ -310,7 +310,8 @@ internal sealed class BigQueryDefaultLoad : IAsyncDisposable {
         GenericType.DateTimeOffset when val is DateTimeOffset d =>
             d.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
         GenericType.DateTimeOffset when val is DateTime d =>
-            DateTime.SpecifyKind(d, DateTimeKind.Utc).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
+            (d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : DateTime.SpecifyKind(d, DateTimeKind.Utc))
+                .ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
 
         GenericType.Decimal => ConvertDecimalSafe(val),
 
