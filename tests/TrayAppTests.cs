@@ -12,10 +12,10 @@ public sealed class TrayAppTests : SourceAndWarehouse
 {
     private static string AppExe()
     {
-        // tests/bin/<Configuration>/net10.0/ -> 002_RalriDorAppUI/bin/<Configuration>/net48/
+        // tests/bin/<Configuration>/net10.0/ -> RalriDor.App.UI/bin/<Configuration>/net48/
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var root = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Parent!.Parent!.FullName;
-        return Path.Combine(root, "002_RalriDorAppUI", "bin", configuration, "net48", "RalriDor.App.exe");
+        return Path.Combine(root, "RalriDor.App.UI", "bin", configuration, "net48", "RalriDor.App.exe");
     }
 
     private static Process Start(string file, string? display, params string[] args)
