@@ -8,9 +8,9 @@ using RalriDor.Core.Targets;
 namespace RalriDor.Core.Pipeline;
 
 /// <summary>
-/// Phase D core: stream rows from the mapped source table and bulk-load them
+/// Streams rows from the mapped source table and bulk-loads them
 /// into the target's staging table. No bookmark advancement, no logic tables
-/// — Phase D's done condition is row counts matching 1:1 against source.
+/// — a table is done when its row counts match 1:1 against source.
 /// </summary>
 public sealed class DataSyncer
 {

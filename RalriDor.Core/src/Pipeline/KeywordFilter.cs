@@ -1,7 +1,7 @@
 namespace RalriDor.Core.Pipeline;
 
 /// <summary>
-/// Phase B table selection: INCLUDE-only keyword match, case-insensitive,
+/// Table selection: INCLUDE-only keyword match, case-insensitive,
 /// substring semantics.
 /// </summary>
 public static class KeywordFilter

@@ -7,7 +7,7 @@ using RalriDor.Core.Targets;
 namespace RalriDor.Core.Pipeline;
 
 /// <summary>
-/// Phase C worker: writes the run's resolved config (secrets redacted) and the
+/// Writes the run's resolved config (secrets redacted) and the
 /// log transcript into the target's metadata tables — best-effort,
 /// non-blocking. The log drain is watermarked: <c>PeekNew</c> returns the
 /// unsent entries and <c>CommitDrain</c> moves past them only once the append

@@ -1,7 +1,7 @@
 namespace RalriDor.Core.Selvidor;
 
 /// <summary>
-/// Outcome of redeeming a one-time code with Selvidor (§8.4.3).
+/// Outcome of redeeming a one-time code with Selvidor.
 /// <see cref="Success"/> means the code resolved to a warehouse target that carries a service-account key; the
 /// region, project, dataset and prefix are taken from the same target when present. On success
 /// the UI confirms the pairing and BCPs to the named region; the assignment is ops-set, so there is no separate
@@ -29,6 +29,6 @@ public sealed class SelvidorRedeemResult {
     /// <summary>The assigned warehouse dataset.</summary>
     public string? Dataset { get; init; }
 
-    /// <summary>The assigned table-name prefix (by-convention ownership, §8.4.3); "" when the target has none.</summary>
+    /// <summary>The assigned table-name prefix (by-convention ownership); "" when the target has none.</summary>
     public string? Prefix { get; init; }
 }

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace RalriDor.Core.Selvidor;
 
 /// <summary>
-/// Redeems a one-time pairing code against Selvidor's public target-config endpoint (§8.4.3):
+/// Redeems a one-time pairing code against Selvidor's public target-config endpoint:
 /// <c>POST</c>, body <c>{ "code": "&lt;code&gt;" }</c>.
 /// The code is the whole credential, so no install ID is sent (it is bound for audit only).
 ///
@@ -59,7 +59,7 @@ public sealed class SelvidorTargetConfigClient {
         using (doc) {
             var root = doc.RootElement;
 
-            // Success shape: { "target": { key, region, project, dataset, prefix }, ... } (§8.1).
+            // Success shape: { "target": { key, region, project, dataset, prefix }, ... }.
             if (resp.IsSuccessStatusCode &&
                 root.ValueKind == JsonValueKind.Object &&
                 root.TryGetProperty("target", out var target) &&
@@ -85,7 +85,7 @@ public sealed class SelvidorTargetConfigClient {
                 };
             }
 
-            // Error shape: { "error": { "code": "invalid_code"|"expired"|"used", "message": "…" } } (§8.2).
+            // Error shape: { "error": { "code": "invalid_code"|"expired"|"used", "message": "…" } }.
             if (root.ValueKind == JsonValueKind.Object &&
                 root.TryGetProperty("error", out var error) &&
                 error.ValueKind == JsonValueKind.Object) {

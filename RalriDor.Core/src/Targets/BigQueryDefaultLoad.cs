@@ -9,7 +9,7 @@ namespace RalriDor.Core.Targets;
 
 /// <summary>
 /// Pushes rows into a typed BigQuery table through the BigQuery Storage Write API on the table's built-in
-/// <c>_default</c> stream (at-least-once, no exclusive-write lock), replacing a pre-Selvidor load job (§8.4.8).
+/// <c>_default</c> stream (at-least-once, no exclusive-write lock), replacing a pre-Selvidor load job.
 /// This is the load path this feature exists for: a load job needs
 /// <c>bigquery.jobs.create</c>, which a Selvidor <c>roles/bigquery.dataEditor</c> identity does not have at project
 /// level; the Storage Write API needs only the <c>bigquery.tables.updateData</c> it holds on the table.

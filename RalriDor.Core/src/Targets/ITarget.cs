@@ -5,7 +5,7 @@ namespace RalriDor.Core.Targets;
 
 /// <summary>
 /// Light abstraction over the warehouse target (Snowflake / Postgres / SQL Server / BigQuery).
-/// Used at Stage 0 (prepare target) and Stage 3 (upload). Mirrors DaldaraOriginAgent's ITarget
+/// Used to prepare the target and to upload. Mirrors DaldaraOriginAgent's ITarget
 /// minus the Daldara-specific bits (UpdateTableConfig, ErrorMessage*, AlterTable).
 /// </summary>
 public interface ITarget {
@@ -39,16 +39,16 @@ public interface ITarget {
 
     Task DropTableAsync(string schemaName, string tableName, CancellationToken ct);
 
-    /// <summary>Returns the existing columns of a live table as (column name, target SQL type) tuples. Used at Stage 3 for drift detection.</summary>
+    /// <summary>Returns the existing columns of a live table as (column name, target SQL type) tuples. Used for drift detection.</summary>
     Task<IReadOnlyDictionary<string, string>> GetColumnsAsync(string schemaName, string tableName, CancellationToken ct);
 
-    /// <summary>Adds a column to an existing live table. Used at Stage 3 for additive schema drift.</summary>
+    /// <summary>Adds a column to an existing live table. Used for additive schema drift.</summary>
     Task AddColumnAsync(string schemaName, string tableName, string columnName, string columnType, CancellationToken ct);
 
-    /// <summary>Changes the type of an existing column to another generic type's target SQL type. Used at Stage 3 for incremental type drift (§5.11.5).</summary>
+    /// <summary>Changes the type of an existing column to another generic type's target SQL type. Used for incremental type drift.</summary>
     Task AlterColumnTypeAsync(string schemaName, string tableName, string columnName, string columnType, CancellationToken ct);
 
-    /// <summary>Truncates a live table. Used by truncate-and-insert sync mode at Stage 3.</summary>
+    /// <summary>Truncates a live table. Used by truncate-and-insert sync mode.</summary>
     Task TruncateAsync(string schemaName, string tableName, CancellationToken ct);
 
     /// <summary>
@@ -57,14 +57,14 @@ public interface ITarget {
     /// </summary>
     Task BulkInsertAsync(string schemaName, string tableName, IReadOnlyList<string> columnNames, IReadOnlyList<GenericType> columnTypes, IReadOnlyList<object[]> rows, CancellationToken ct);
 
-    /// <summary>Returns the row count of a live data table via COUNT(*). Used by Stage 3 output validation (§14.5.1).</summary>
+    /// <summary>Returns the row count of a live data table via COUNT(*). Used by output validation.</summary>
     Task<long> CountRowsAsync(string schemaName, string tableName, CancellationToken ct);
 
-    /// <summary>MERGEs one <c>table_configs</c> row keyed by table name — version, schema map, settings, init table_watermark (§5.7). Target half.</summary>
+    /// <summary>MERGEs one <c>table_configs</c> row keyed by table name — version, schema map, settings, init table_watermark. Target half.</summary>
     Task UpsertConfigAsync(string schemaName, string configJson, CancellationToken ct);
 
     /// <summary>
-    /// Bulk-inserts log rows into <c>{schema}.logs</c>, field-shaped per the logging spec (§9.7): <c>value</c> is
+    /// Bulk-inserts log rows into <c>{schema}.logs</c>, field-shaped per the logging spec: <c>value</c> is
     /// serialized compactly to NDJSON and logged in full (never inlined). Uses the target's native insert path —
     /// COPY on Postgres, executemany on SQL Server/Snowflake — NOT per-row execution. Connectorx never writes.
     /// </summary>
