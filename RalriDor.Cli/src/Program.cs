@@ -141,7 +141,7 @@ internal static class Program
         // handled in-process against config.json.
         if (await client.IsServiceReachableAsync(500))
         {
-            var resp = await client.SendAsync(request, 30000, default);
+            var resp = await client.SendAsync(request, IpcConstants.TimeoutMs, default);
             // A null reply from a reachable service returns 2 right away. It does not fall back to
             // local dispatch.
             if (resp == null)

@@ -10,7 +10,7 @@ public sealed class IpcClient
     public IpcClient(string server = ".") => _server = server;
 
     /// <summary>Connects to the service's named pipe, sends a request, waits for response. Null if unreachable.</summary>
-    public async Task<IpcResponse?> SendAsync(IpcRequest request, int timeoutMs = 30000, CancellationToken ct = default)
+    public async Task<IpcResponse?> SendAsync(IpcRequest request, int timeoutMs = IpcConstants.TimeoutMs, CancellationToken ct = default)
     {
         // Each call opens a fresh connection and sends exactly one request; the pipe is disposed
         // on return, so the service sees one request per connection.
@@ -29,17 +29,17 @@ public sealed class IpcClient
         await pipe.WriteAsync(buf, ct);
         await pipe.FlushAsync(ct);
 
-        var ms = new byte[4 * 1024];
-        var chars = new char[Encoding.UTF8.GetMaxCharCount(ms.Length)];
+        var buffer = new byte[4 * 1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         var decoder = Encoding.UTF8.GetDecoder();
         var sb = new StringBuilder();
         while (true)
         {
             // Reads until the peer closes the pipe or a chunk ends in a newline. One decoder for
             // the whole response keeps a multi-byte UTF-8 character split across two reads whole.
-            int read = await pipe.ReadAsync(ms, ct);
+            int read = await pipe.ReadAsync(buffer, ct);
             if (read == 0) break;
-            sb.Append(chars, 0, decoder.GetChars(ms, 0, read, chars, 0));
+            sb.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
             if (sb.Length > 0 && sb[^1] == '\n') break;
         }
         // An empty reply, as when the server closes without writing, yields null, the same as an

@@ -132,8 +132,8 @@ public sealed class IpcDispatcher
                 }
                 case "test-source":
                 {
-                    var (_, store0) = ResolvePipeline(request);
-                    var cfg = store0.LoadDecrypted();
+                    var (_, store) = ResolvePipeline(request);
+                    var cfg = store.LoadDecrypted();
                     var src = PipelineRunner.BuildSource(cfg.Source);
                     try
                     {
@@ -147,8 +147,8 @@ public sealed class IpcDispatcher
                 }
                 case "test-target":
                 {
-                    var (_, store0) = ResolvePipeline(request);
-                    var cfg = store0.LoadDecrypted();
+                    var (_, store) = ResolvePipeline(request);
+                    var cfg = store.LoadDecrypted();
                     var tgt = PipelineRunner.BuildTarget(cfg.Target);
                     try
                     {
@@ -162,8 +162,8 @@ public sealed class IpcDispatcher
                 }
                 case "list-source-tables":
                 {
-                    var (_, store0) = ResolvePipeline(request);
-                    var cfg = store0.LoadDecrypted();
+                    var (_, store) = ResolvePipeline(request);
+                    var cfg = store.LoadDecrypted();
                     var db = PipelineRunner.BuildSource(cfg.Source);
                     var (pkTables, withoutPk) = await db.ListTablesAndViewsAsync(cfg.Source.DbName, cfg.Source.SchemaName, cfg.Source.IncludeViews, ct);
                     // Without IncludeViews only the first list is returned.
