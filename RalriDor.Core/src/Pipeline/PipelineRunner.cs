@@ -213,25 +213,19 @@ public sealed class PipelineRunner
             result.TablesFailed = tablesFailed + schemaMgr.SchemaSyncFailures;
             result.Success = result.TablesFailed == 0;
 
-            var elapsed = DateTime.UtcNow - result.StartedUtc;
-            var elapsedFmt = FormatDuration(elapsed);
-            log.Info(LogSource.Pipeline, "Pipeline finished", $"tables={listing.Count} failed={result.TablesFailed} duration={elapsedFmt}");
+            log.Info(LogSource.Pipeline, "Pipeline finished", $"tables={listing.Count} failed={result.TablesFailed} duration={FormatDuration(DateTime.UtcNow - result.StartedUtc)}");
         }
         catch (OperationCanceledException)
         {
             // This catch must stay ahead of the general Exception catch. Otherwise cancellation
             // would be logged as a failure.
-            var cancelElapsed = DateTime.UtcNow - result.StartedUtc;
-            var cancelElapsedFmt = FormatDuration(cancelElapsed);
-            log.Warning(LogSource.Pipeline, "Pipeline cancelled", "duration=" + cancelElapsedFmt);
+            log.Warning(LogSource.Pipeline, "Pipeline cancelled", "duration=" + FormatDuration(DateTime.UtcNow - result.StartedUtc));
             result.Success = false;
             result.ErrorMessage = "Cancelled";
         }
         catch (Exception ex)
         {
-            var failedElapsed = DateTime.UtcNow - result.StartedUtc;
-            var failedElapsedFmt = FormatDuration(failedElapsed);
-            log.Error(LogSource.Pipeline, "Pipeline failed", $"duration={failedElapsedFmt} {ex}");
+            log.Error(LogSource.Pipeline, "Pipeline failed", $"duration={FormatDuration(DateTime.UtcNow - result.StartedUtc)} {ex}");
             result.Success = false;
             result.ErrorMessage = ex.Message;
         }

@@ -262,10 +262,9 @@ public sealed class SyncScheduler
         {
             // A locked, half-written or malformed pipelines.json keeps the
             // last-known schedule; the failure is logged at most every 15 minutes.
-            var now15m = _lastLoadFailureLoggedUtc;
             // On the first failure the field is null and the log is written; afterwards it repeats
             // only once 15 minutes have passed since the last write.
-            if (!now15m.HasValue || (now - _lastLoadFailureLoggedUtc!.Value) >= TimeSpan.FromMinutes(15))
+            if (!_lastLoadFailureLoggedUtc.HasValue || (now - _lastLoadFailureLoggedUtc.Value) >= TimeSpan.FromMinutes(15))
             {
                 _lastLoadFailureLoggedUtc = now;
                 LogLoadFailure(ex);
@@ -409,13 +408,13 @@ public sealed class SyncScheduler
                         {
                             // Find may return null when the pipeline has since been removed from
                             // the registry; the message then shows "<unknown>".
-                            var df = _registry.Find(pipelineId);
+                            var entry = _registry.Find(pipelineId);
                             var logDir = RunLogger.DefaultLogDirectory();
                             Directory.CreateDirectory(logDir);
                             File.AppendAllText(
                                 Path.Combine(logDir, "scheduler-warnings.log"),
                                 $"{DateTime.UtcNow:O} ERROR Unhandled exception running pipeline {pipelineId}" +
-                                $" (data folder: {df?.DataFolder ?? "<unknown>"})" +
+                                $" (data folder: {entry?.DataFolder ?? "<unknown>"})" +
                                 $" ({ex.GetType().Name}: {ex.Message})" +
                                 $"{Environment.NewLine}{ex.StackTrace}{Environment.NewLine}");
                         }

@@ -216,8 +216,7 @@ public sealed class TargetBigQuery : ITarget, IAsyncDisposable
             _defaultLoad = new BigQueryDefaultLoad(WriteClient(), _config.DbName, schemaName, tableName, columnNames, columnTypes);
             await _defaultLoad.InitAsync(ct);
         }
-        var load = _defaultLoad;
-        await load.AppendAsync(rows, ct);
+        await _defaultLoad.AppendAsync(rows, ct);
     }
 
     private async Task RunLoadJobAsync(MemoryStream stream, string schemaName, string tableName,
