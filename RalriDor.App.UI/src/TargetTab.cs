@@ -45,7 +45,7 @@ public sealed class TargetTab : UserControl
     private readonly Label _lblDbName = MakeLabel("Database name");
     private readonly TextBox _dbName = new() { Width = 300 };
     private readonly Label _lblSchema = MakeLabel("Schema name");
-    private readonly TextBox _schema = new() { Width = 300, MaxLength = 63 };
+    private readonly TextBox _schema = new() { Width = 300, MaxLength = NameSanitizer.MaxIdentifierLength };
     private readonly Label _lblTablePrefix = MakeLabel("Table name prefix");
     private readonly TextBox _tablePrefix = new() { Width = 300, MaxLength = 32 };
     private readonly Button _test = new() { Text = "Test connection", Width = 160 };
