@@ -68,6 +68,13 @@ public sealed class SyncTests : SourceAndWarehouse
         Assert.Contains("Alter column type | wh.raw_lines.qty integer -> numeric", drift);
         Assert.Equal("timestamp with time zone", ColumnType(_warehouse, "raw_orders", "stamp"));
         Assert.Equal("x", Pg.Scalar(_warehouse, "SELECT extra FROM wh.raw_lines LIMIT 1"));
+
+        // A table that fails while its rows are read leaves the next table's load and the log rows intact.
+        Pg.Exec(_source, "INSERT INTO app.lines VALUES (3, 1, 1e30)");
+        var failed = await Send("sync-now");
+        Assert.Equal(1, JsonDocument.Parse(failed.Payload!).RootElement.GetProperty("TablesFailed").GetInt32());
+        Assert.Equal(3L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh.raw_orders"));
+        Assert.Equal(1L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh.__logs WHERE action = 'Sync table raw_lines'"));
     }
 
     [Fact]

@@ -46,9 +46,14 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
         return _conn = conn;
     }
 
+    /// <summary>
+    /// Every command outside a load's COPY (the truncate, the log and config writes) first rolls back
+    /// a load that a failed table left open, so it neither joins nor is lost with that load.
+    /// </summary>
     private async Task<NpgsqlCommand> CommandAsync(string sql, CancellationToken ct, params object[] values)
     {
-        var cmd = new NpgsqlCommand(sql, await ConnectionAsync(ct), _tx);
+        await RollbackLoadAsync();
+        var cmd = new NpgsqlCommand(sql, await ConnectionAsync(ct));
         foreach (var v in values) cmd.Parameters.Add(new NpgsqlParameter { Value = v });
         return cmd;
     }
@@ -157,13 +162,20 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
         catch when (_tx != null)
         {
             // A failed COPY aborts the bulk-load transaction; roll it back so the connection stays
-            // usable for the next table and the metadata writes. A cancelled COPY may already have
-            // ended the transaction; the COPY's own exception is the one that propagates.
-            try { await _tx.RollbackAsync(CancellationToken.None); } catch { }
-            await _tx.DisposeAsync();
-            _tx = null;
+            // usable for the next table and the metadata writes. The COPY's own exception is the one
+            // that propagates.
+            await RollbackLoadAsync();
             throw;
         }
+    }
+
+    /// <summary>Rolls back and ends the open bulk load, if any. A cancelled COPY may already have ended it.</summary>
+    private async Task RollbackLoadAsync()
+    {
+        if (_tx == null) return;
+        try { await _tx.RollbackAsync(CancellationToken.None); } catch { }
+        await _tx.DisposeAsync();
+        _tx = null;
     }
 
     private async Task CopyRowsAsync(string schemaName, string tableName, IReadOnlyList<string> columnNames,
