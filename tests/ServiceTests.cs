@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Npgsql;
 using RalriDor.Core.Configuration;
 using RalriDor.Core.Ipc;
 using Xunit;
@@ -78,6 +79,20 @@ public sealed class ServiceTests : SourceAndWarehouse
             var shipped = Pg.Scalar(_warehouse, "SELECT string_agg(action, '|') FROM wh.__logs WHERE run_start = " +
                                                         "(SELECT run_start FROM wh.__logs WHERE action = 'Pipeline cancelled')") as string;
             Assert.Contains("Truncate events", shipped);
+
+            // A stop while the source's statement runs (held here by a lock on its table) also ends Cancelled.
+            using (var holder = Pg.Open(_source))
+            using (var hold = holder.BeginTransaction())
+            {
+                new NpgsqlCommand("LOCK TABLE solo.events", holder, hold).ExecuteNonQuery();
+                Assert.Equal("Triggered", _env.Cli(null, "sync").Out.Trim());
+                WaitFor(() => (long)Pg.Scalar(_source, "SELECT COUNT(*) FROM pg_stat_activity WHERE wait_event_type = 'Lock' AND datname = current_database()")! > 0);
+                Assert.Equal("Stopping", _env.Cli(null, "stop").Out.Trim());
+                WaitFor(() => !Status().GetProperty("running").GetBoolean());
+            }
+            Assert.Equal("Cancelled", Status().GetProperty("lastResult").GetProperty("ErrorMessage").GetString());
+            Assert.DoesNotContain("ERROR", _env.Cli(null, "logs").Out);
+            Assert.Equal(2L, Pg.Scalar(_warehouse, "SELECT COUNT(*) FROM wh.__logs WHERE action = 'Pipeline cancelled'"));
 
             var idle = _env.Cli(null, "stop");
             Assert.Equal(1, idle.Code);

@@ -77,7 +77,7 @@ public static class Pg
         return cmd.ExecuteScalar();
     }
 
-    private static NpgsqlConnection Open(string db)
+    public static NpgsqlConnection Open(string db)
     {
         var b = Server;
         b.Database = db;

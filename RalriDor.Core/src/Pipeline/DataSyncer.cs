@@ -54,6 +54,9 @@ public sealed class DataSyncer
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                // A driver cancels the running statement with its own exception when the run is
+                // stopped; that table did not fail, the run was cancelled.
+                ct.ThrowIfCancellationRequested();
                 // One broken table (unreachable source, schema error,
                 // quota/throttle exhaustion...) must not stop the run — the
                 // remaining tables still need their turn.

@@ -158,6 +158,8 @@ public sealed class SchemaManager
                 }
                 catch (Exception ex)
                 {
+                    // A statement cancelled by a stop ends the run as cancelled, not as a failed table.
+                    ct.ThrowIfCancellationRequested();
                     _log.Error(LogSource.Pipeline, $"Synchronize table {QualifyRef(tref)}", ex.Message);
                     SchemaSyncFailures++;
                 }
@@ -464,6 +466,7 @@ public sealed class SchemaManager
             }
             catch (Exception ex)
             {
+                ct.ThrowIfCancellationRequested();
                 _log.Error(LogSource.Pipeline, $"Ensure target table {mapping.TargetTableName}", ex.Message);
                 SchemaSyncFailures++;
             }
@@ -614,6 +617,7 @@ public sealed class SchemaManager
             }
             catch (Exception ex)
             {
+                ct.ThrowIfCancellationRequested();
                 _log.Error(LogSource.Pipeline, $"Ensure merged table '{targetName}'", ex.Message);
                 SchemaSyncFailures++;
                 continue;
