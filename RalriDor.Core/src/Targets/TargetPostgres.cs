@@ -140,7 +140,7 @@ public sealed class TargetPostgres : ITarget, IAsyncDisposable
 
     public async Task BeginBulkLoadAsync(string schemaName, string tableName, CancellationToken ct)
     {
-        if (_tx != null) await _tx.DisposeAsync();
+        await RollbackLoadAsync();
         _tx = (await ConnectionAsync(ct)).BeginTransaction();
     }
 
