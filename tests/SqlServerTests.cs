@@ -65,9 +65,18 @@ public sealed class SqlServerTests : SourceAndWarehouse
     [Fact]
     public async Task SingleModeKeepsTypesEndToEndAndSyncsAViewWithAnId()
     {
+        // (max) values that run across the stand-in's packets, up to 20,000 characters and 10,000 bytes.
+        Pg.Exec(_source, "CREATE TABLE app.p_text (id integer PRIMARY KEY, t text, b bytea); " +
+                         "INSERT INTO app.p_text SELECT i, repeat(md5(i::text), 1 + i % 19), null FROM generate_series(1, 3000) i; " +
+                         "UPDATE app.p_text SET t = repeat('x', 20000), b = decode(repeat('ab', 10000), 'hex') WHERE id = 7;");
         ConfigureSqlServer(c => c.Source.IncludeViews = true);
         var log = await SyncAsync();
         Assert.Contains("Synced orders | source=3 target=3", log);
+        Assert.Contains("Synced p_text | source=3000 target=3000", log);
+        const string digest = "SELECT md5(string_agg(id || t, ',' ORDER BY id)) FROM {0}.p_text";
+        Assert.Equal(Pg.Scalar(_source, string.Format(digest, "app")), Pg.Scalar(_warehouse, string.Format(digest, "wh")));
+        // varbinary(max) lands as base64 text.
+        Assert.Equal(Pg.Scalar(_source, "SELECT md5(b) FROM app.p_text WHERE id = 7"), Pg.Scalar(_warehouse, "SELECT md5(decode(b, 'base64')) FROM wh.p_text WHERE id = 7"));
         Assert.Contains("Synced v_good | source=3 target=3", log);
         Assert.Contains("Composite primary key", log);
         var types = Pg.Scalar(_warehouse, "SELECT string_agg(data_type, ',' ORDER BY ordinal_position) FROM information_schema.columns " +

@@ -7,7 +7,7 @@ namespace SqlServerStandIn;
 internal sealed class TdsSession : IAsyncDisposable
 {
     private const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06, Login7 = 0x10, PreLogin = 0x12;
-    private const int PacketSize = 4096;
+    internal const int PacketSize = 4096;
 
     private readonly Stream _stream;
     private NpgsqlConnection? _pg;

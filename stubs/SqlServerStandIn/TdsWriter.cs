@@ -22,12 +22,21 @@ internal sealed class TdsWriter
     /// <summary>B_VARCHAR: a character count byte, then UCS-2.</summary>
     public void BVarChar(string s) { Byte(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
 
-    /// <summary>A partially length-prefixed value: total length, one chunk, terminator; null has the null length.</summary>
+    /// <summary>
+    /// A partially length-prefixed value: total length, chunks, terminator; null has the null length. Each chunk's
+    /// bytes end inside the packet where they start (TdsSession cuts the message at fixed offsets), as SqlClient reads them.
+    /// </summary>
     public void Plp(byte[]? data)
     {
         if (data is null) { Long(-1); return; }
         Long(data.Length);
-        if (data.Length > 0) { Int(data.Length); Bytes(data); }
+        const int packetData = TdsSession.PacketSize - 8;
+        for (var at = 0; at < data.Length;)
+        {
+            var size = Math.Min(data.Length - at, packetData - (int)((_buffer.Length + 4) % packetData));
+            Int(size); _buffer.Write(data, at, size);
+            at += size;
+        }
         Int(0);
     }
 
