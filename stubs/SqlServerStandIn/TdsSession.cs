@@ -7,7 +7,9 @@ namespace SqlServerStandIn;
 internal sealed class TdsSession : IAsyncDisposable
 {
     private const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06, Login7 = 0x10, PreLogin = 0x12;
-    internal const int PacketSize = 4096;
+    private const int PacketSize = 4096;
+    /// <summary>Message bytes in each packet after its 8-byte header: SendAsync cuts a message at these offsets.</summary>
+    internal const int PacketData = PacketSize - 8;
 
     private readonly Stream _stream;
     private NpgsqlConnection? _pg;
@@ -74,7 +76,7 @@ internal sealed class TdsSession : IAsyncDisposable
         byte packetId = 1;
         do
         {
-            var size = Math.Min(PacketSize - 8, data.Length - offset);
+            var size = Math.Min(PacketData, data.Length - offset);
             var last = offset + size >= data.Length;
             var packet = new byte[size + 8];
             packet[0] = TabularResult;

@@ -30,10 +30,9 @@ internal sealed class TdsWriter
     {
         if (data is null) { Long(-1); return; }
         Long(data.Length);
-        const int packetData = TdsSession.PacketSize - 8;
         for (var at = 0; at < data.Length;)
         {
-            var size = Math.Min(data.Length - at, packetData - (int)((_buffer.Length + 4) % packetData));
+            var size = Math.Min(data.Length - at, TdsSession.PacketData - (int)((_buffer.Length + 4) % TdsSession.PacketData));
             Int(size); _buffer.Write(data, at, size);
             at += size;
         }
